@@ -487,6 +487,8 @@ namespace MELSATIX
             splitterClicked = Properties.Settings.Default.splitterClickedBool;
             splitterChar.Text = Properties.Settings.Default.splitterCharContent;
             splitterDelay.Text = "" + Properties.Settings.Default.splitterDelayTime;
+            splitterChars = Properties.Settings.Default.splitterCharContent;
+            splitterDelays = Properties.Settings.Default.splitterDelayTime;
 
             if (suffixClicked == 1)
             {
@@ -827,6 +829,7 @@ namespace MELSATIX
                         licenseNo.Background = System.Windows.Media.Brushes.Red;
                         licenseBtn.Background = System.Windows.Media.Brushes.Red;
                         licenseNo.Text = "Offline license overdue. Internet required";
+                        licenseLevels(0);
                     }
                 });
             }
@@ -837,7 +840,12 @@ namespace MELSATIX
         {
             int hazred = Properties.Settings.Default.licensetimer;
             bool loopAround = true;
-
+            while (loopAround)
+            {
+                Thread.Sleep(hazred * 1000);
+                this.Dispatcher.Invoke(() => licenseRequest());
+                hazred = Properties.Settings.Default.licensetimer;
+            }
         }
         private bool licenseLevels(int licenseLevel)
         {
