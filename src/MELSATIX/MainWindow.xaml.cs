@@ -8,6 +8,7 @@ using System.IO;
 using System.Management;
 using System.Windows.Forms;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Windows.Media;
 using System.ComponentModel;
@@ -35,7 +36,7 @@ namespace MELSATIX
         int splitterDelays;
         int sleepTimer;
 
-        Queue<string> qt = new Queue<string>();
+        ConcurrentQueue<string> qt = new ConcurrentQueue<string>();
         Thread sendKeysQueueThread;
 
         bool licenseButtonState;
@@ -74,12 +75,13 @@ namespace MELSATIX
         {
             while (true)
             {
-                if (qt.Count > 0)
+                if (qt.TryPeek(out string item))
                 {
                     Console.WriteLine("QT Count: " + qt.Count.ToString());
-                    Console.WriteLine(qt.Peek());
-                    SendKeys.SendWait(qt.Peek() + suffixChecked);
-                    qt.Dequeue();
+                    Console.WriteLine(item);
+                    //Received text is typed as it is: SendKeys' special characters go in braces
+                    SendKeys.SendWait(System.Text.RegularExpressions.Regex.Replace(item, @"[+^%~(){}\[\]]", "{$0}") + suffixChecked);
+                    qt.TryDequeue(out item);
                 }
             }
         }
@@ -365,7 +367,7 @@ namespace MELSATIX
         {
             //variables
             string server = IPone.Text;
-            Int32 port = Int32.Parse(PORTone.Text);
+            Int32.TryParse(PORTone.Text, out Int32 port);
 
             //Delegate function
             socket0 = new Thread(() => TCPreceiver0(server, port));
@@ -395,7 +397,7 @@ namespace MELSATIX
         {
             //variables
             string server = IPtwo.Text;
-            Int32 port = Int32.Parse(PORTtwo.Text);
+            Int32.TryParse(PORTtwo.Text, out Int32 port);
 
             //Delegate function
             socket1 = new Thread(() => TCPreceiver1(server, port));
@@ -425,7 +427,7 @@ namespace MELSATIX
         {
             //variables
             string server = IPthree.Text;
-            Int32 port = Int32.Parse(PORTthree.Text);
+            Int32.TryParse(PORTthree.Text, out Int32 port);
 
             //Delegate function
             socket2 = new Thread(() => TCPreceiver2(server, port));
@@ -574,7 +576,7 @@ namespace MELSATIX
         {
             splitterClicked = !splitterClicked;
             splitterChars = splitterChar.Text;
-            splitterDelays = int.Parse(splitterDelay.Text);
+            int.TryParse(splitterDelay.Text, out splitterDelays);
             Properties.Settings.Default.splitterClickedBool = splitterClicked;
             Properties.Settings.Default.splitterCharContent = splitterChars;
             Properties.Settings.Default.splitterDelayTime = splitterDelays;
