@@ -116,7 +116,7 @@ namespace MELSATIX
                     try
                     {
                         //If the socket closes or crashes we loose the string and the catch is generated.
-                        int haz = 1 / responseData.Length;
+                        int closedCheck = 1 / responseData.Length;
                         Int32 bytes = stream.Read(data, 0, data.Length);
                         responseData = System.Text.Encoding.GetEncoding("ISO-8859-1").GetString(data, 0, bytes);
                         Console.WriteLine(responseData);
@@ -228,7 +228,7 @@ namespace MELSATIX
                     try
                     {
                         //If the socket closes or crashes we loose the string and the catch is generated.
-                        int haz = 1 / responseData.Length;
+                        int closedCheck = 1 / responseData.Length;
                         Int32 bytes = stream.Read(data, 0, data.Length);
                         responseData = System.Text.Encoding.GetEncoding("ISO-8859-1").GetString(data, 0, bytes);
                         Console.WriteLine(responseData);
@@ -312,7 +312,7 @@ namespace MELSATIX
                     try
                     {
                         //If the socket closes or crashes we loose the string and the catch is generated.
-                        int haz = 1 / responseData.Length;
+                        int closedCheck = 1 / responseData.Length;
                         Int32 bytes = stream.Read(data, 0, data.Length);
                         responseData = System.Text.Encoding.GetEncoding("ISO-8859-1").GetString(data, 0, bytes);
                         Console.WriteLine(responseData);
