@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.IO;
 using System.Management;
 using System.Windows.Forms;
-using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Windows.Media;
